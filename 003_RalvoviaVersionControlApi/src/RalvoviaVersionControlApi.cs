@@ -25,7 +25,7 @@ namespace Ralvovia.VersionControl.Api
         public const string ReleaseToVersion = "release";
         public const string GitSshCommand = "GIT_SSH_COMMAND";
 
-        private const string BaseUrl = "https://services.example/AssemblySuite/Patches";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("RALVOVIA_PATCHES_URL") ?? "https://services.example/AssemblySuite/Patches";
         private readonly string gitExecutable;
 
         private readonly string sshCommand;
@@ -316,12 +316,12 @@ namespace Ralvovia.VersionControl.Api
                 // This way the final patch name never holds a diff from a failed run.
                 var tempFileName = patchFileName + "_creation";
 
-                Directory.CreateDirectory(Path.GetDirectoryName(patchDirectory));
+                Directory.CreateDirectory(patchDirectory);
 
                 // --binary includes binary file contents, so git apply can recreate those files.
                 var result = await RunGitAsync($"diff --binary {@from} {to} --output=\"{tempFileName}\"");
 
-                var patchStatus = result.IsSuccessfull ? PatchStatus.CreatedPatch : PatchStatus.ErrorCreatingPatch;
+                var patchStatus = result.IsSuccessfull ? PatchStatus.CreatedPatch : PatchStatus.PatchCouldNotBeCreated;
 
                 if (result.IsSuccessfull)
                 {
