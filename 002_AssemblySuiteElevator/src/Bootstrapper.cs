@@ -1,5 +1,4 @@
 using AssemblySuite.Elevator.Common;
-using AssemblySuite.Elevator.MessageBox;
 using AssemblySuite.Elevator.Shell;
 using Microsoft.Extensions.Configuration;
 using Stylet;

@@ -11,7 +11,7 @@ namespace AssemblySuite.Tests
 {
     public class CommonTests
     {
-        private static readonly ProxySettings proxy = new ProxySettings
+        internal static readonly ProxySettings proxy = new ProxySettings
         {
             Server = "http://proxy.local:3128",
             UserName = "jane",
@@ -95,7 +95,7 @@ namespace AssemblySuite.Tests
             Assert.Equal(isAppFolder, Constants.InstallationDirRegex.IsMatch(folderName));
         }
 
-        private static string Encrypt(string json, byte[] key = null)
+        internal static string Encrypt(string json, byte[] key = null)
         {
             using var aes = Aes.Create();
             aes.Key = key ?? Convert.FromBase64String(ProxySettingsSerialization.ProxyKey);

@@ -570,7 +570,7 @@ namespace AssemblySuite.Elevator.Shell
             // this same code again. In that case it falls back to the executable itself.
             processFileName =
                 File.Exists(elevatorPath) &&
-                !elevatorPath.Equals(Assembly.GetExecutingAssembly().Location, StringComparison.InvariantCultureIgnoreCase)
+                !elevatorPath.Equals(Environment.ProcessPath, StringComparison.InvariantCultureIgnoreCase)
                     ? elevatorPath // start elevator if it exists and is not the executing assembly
                     : Path.Combine(newestAssemblySuiteDirectory.FullName,
                         Common.Constants.ExeName); // fallback is to directly start AssemblySuite.exe (Elevator will be copied to installation directory during installation)
@@ -780,7 +780,7 @@ namespace AssemblySuite.Elevator.Shell
             var appArguments = BuildAppArguments(arguments);
             // A blank target version is passed as null.
             var updater = RalvoviaVersionControlUpdater
-                .Configure(workingDirectory, configurationName: null, targetVersion: string.IsNullOrWhiteSpace(App.Arguments.TargetVersion) ? null : App.Arguments.TargetVersion)
+                .Configure(workingDirectory, currentVersion: null, targetVersion: string.IsNullOrWhiteSpace(App.Arguments.TargetVersion) ? null : App.Arguments.TargetVersion)
                 .Proxy(proxy)
                 .DetermineVersionWith(Common.Constants.ExeName)
                 .RunAppAfterInstallation(Common.Constants.ExeName)
