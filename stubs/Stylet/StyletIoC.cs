@@ -16,12 +16,6 @@ namespace StyletIoC
         void To<TImplementation>() where TImplementation : class;
     }
 
-    public interface IContainer
-    {
-        T Get<T>();
-        object Get(Type type);
-    }
-
     internal class StyletIoCBuilder : IStyletIoCBuilder
     {
         private readonly Dictionary<Type, Type> bindings = new Dictionary<Type, Type>();
@@ -31,7 +25,7 @@ namespace StyletIoC
         /// <summary>
         /// Each of the singleton types is created once, on first use.
         /// </summary>
-        public IContainer BuildContainer(params Type[] singletons) => new Container(bindings, singletons);
+        public Container BuildContainer(params Type[] singletons) => new Container(bindings, singletons);
 
         private class Binding(Dictionary<Type, Type> bindings, Type service) : IBindTo
         {
@@ -39,7 +33,7 @@ namespace StyletIoC
         }
     }
 
-    internal class Container(Dictionary<Type, Type> bindings, Type[] singletonTypes) : IContainer
+    internal class Container(Dictionary<Type, Type> bindings, Type[] singletonTypes)
     {
         private readonly Dictionary<Type, object> singletons = new Dictionary<Type, object>();
 
