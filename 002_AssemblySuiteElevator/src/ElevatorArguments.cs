@@ -179,6 +179,10 @@ namespace AssemblySuite.Elevator
             {
                 chain.Add(Common.Arguments.RepairArg);
             }
+            if (IsGlobal)
+            {
+                chain.Add(Common.Arguments.GlobalArg);
+            }
             // Zero or negative pids, including an unparsed one, are left out of the rebuilt line.
             if (CallingPid > 0)
             {

@@ -100,10 +100,10 @@ namespace AssemblySuite.Tests
             var line = arguments.ToString();
             var again = new ElevatorArguments(Split(line));
 
-            Assert.Equal("--install --repair --CallingPid 42 --CallingProcessPath /opt/suite/AssemblySuite.exe --SetVersion 2024.1.2 " +
+            Assert.Equal("--install --repair --global --CallingPid 42 --CallingProcessPath /opt/suite/AssemblySuite.exe --SetVersion 2024.1.2 " +
                          $"--CleanUpItems \"/tmp/a b;/tmp/c\" --Proxy {proxy} --TargetVersion 2024.1.3 --OpenFile \"/home/jane/my project.asp\"", line);
-            Assert.True(again.IsInstallation && again.IsRepair);
-            Assert.False(again.IsUninstall || again.IsGlobal || again.IsSilent);
+            Assert.True(again.IsInstallation && again.IsRepair && again.IsGlobal);
+            Assert.False(again.IsUninstall || again.IsSilent);
             Assert.Equal(42, again.CallingPid);
             Assert.Equal(arguments.CallingProcessPath, again.CallingProcessPath);
             Assert.Equal("2024.1.2", again.Version);
