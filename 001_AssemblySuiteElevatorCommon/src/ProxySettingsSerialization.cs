@@ -19,6 +19,16 @@ public static class ProxySettingsSerialization
     }
 
     /// <summary>
+    /// The token that DeserializeEncrypted reads, with a new random IV each time.
+    /// </summary>
+    public static string SerializeEncrypted(ProxySettings proxySettings)
+    {
+        using var aes = Aes.Create();
+        aes.Key = Convert.FromBase64String(ProxyKey);
+        return Convert.ToBase64String([.. aes.IV, .. aes.EncryptCbc(JsonSerializer.SerializeToUtf8Bytes(proxySettings), aes.IV)]);
+    }
+
+    /// <summary>
     /// False for a token that is not Base64 of proxy settings' JSON.
     /// </summary>
     public static bool Deserialize(string proxyBase64, out ProxySettings? proxySettings)

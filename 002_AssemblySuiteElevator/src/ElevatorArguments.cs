@@ -179,9 +179,17 @@ namespace AssemblySuite.Elevator
             {
                 chain.Add(Common.Arguments.RepairArg);
             }
+            if (IsUninstall)
+            {
+                chain.Add(Common.Arguments.UninstallArg);
+            }
             if (IsGlobal)
             {
                 chain.Add(Common.Arguments.GlobalArg);
+            }
+            if (IsSilent)
+            {
+                chain.Add(Common.Arguments.SilentArg);
             }
             // Zero or negative pids, including an unparsed one, are left out of the rebuilt line.
             if (CallingPid > 0)
@@ -192,7 +200,8 @@ namespace AssemblySuite.Elevator
             if (!string.IsNullOrEmpty(CallingProcessPath))
             {
                 chain.Add("--CallingProcessPath");
-                chain.Add(CallingProcessPath);
+                // Quoted so a path containing spaces stays one token.
+                chain.Add($"\"{CallingProcessPath}\"");
             }
             if (!string.IsNullOrEmpty(Version))
             {
@@ -208,10 +217,9 @@ namespace AssemblySuite.Elevator
             }
             if (ProxySettings != null)
             {
-                // Always written as plain --Proxy, even if the settings arrived through
-                // --ProxyEncrypted.
-                string proxySettings = ProxySettingsSerialization.Serialize(ProxySettings);
-                chain.Add("--Proxy");
+                // Always written as --ProxyEncrypted, so no password shows on the command line.
+                string proxySettings = ProxySettingsSerialization.SerializeEncrypted(ProxySettings);
+                chain.Add("--ProxyEncrypted");
                 chain.Add(proxySettings);
             }
             if (!string.IsNullOrEmpty(TargetVersion))

@@ -92,7 +92,7 @@ namespace AssemblySuite.Tests
             var arguments = new ElevatorArguments(new[]
             {
                 "--install", "--repair", "--uninstall", "--global", "--silent", "--CallingPid", "42",
-                "--CallingProcessPath", "/opt/suite/AssemblySuite.exe", "--SetVersion", "2024.1.2", "--CleanUpItems", "/tmp/a b;/tmp/c",
+                "--CallingProcessPath", "/opt/Assembly Suite/AssemblySuite.exe", "--SetVersion", "2024.1.2", "--CleanUpItems", "/tmp/a b;/tmp/c",
                 "--ProxyEncrypted", CommonTests.Encrypt(JsonSerializer.Serialize(CommonTests.proxy)), "--TargetVersion", "2024.1.3",
                 "--OpenFile", "/home/jane/my project.asp",
             });
@@ -100,10 +100,11 @@ namespace AssemblySuite.Tests
             var line = arguments.ToString();
             var again = new ElevatorArguments(Split(line));
 
-            Assert.Equal("--install --repair --global --CallingPid 42 --CallingProcessPath /opt/suite/AssemblySuite.exe --SetVersion 2024.1.2 " +
-                         $"--CleanUpItems \"/tmp/a b;/tmp/c\" --Proxy {proxy} --TargetVersion 2024.1.3 --OpenFile \"/home/jane/my project.asp\"", line);
-            Assert.True(again.IsInstallation && again.IsRepair && again.IsGlobal);
-            Assert.False(again.IsUninstall || again.IsSilent);
+            Assert.StartsWith("--install --repair --uninstall --global --silent --CallingPid 42 --CallingProcessPath \"/opt/Assembly Suite/AssemblySuite.exe\" " +
+                              "--SetVersion 2024.1.2 --CleanUpItems \"/tmp/a b;/tmp/c\" --ProxyEncrypted ", line);
+            Assert.EndsWith(" --TargetVersion 2024.1.3 --OpenFile \"/home/jane/my project.asp\"", line);
+            Assert.DoesNotContain(proxy, line);
+            Assert.True(again.IsInstallation && again.IsRepair && again.IsUninstall && again.IsGlobal && again.IsSilent);
             Assert.Equal(42, again.CallingPid);
             Assert.Equal(arguments.CallingProcessPath, again.CallingProcessPath);
             Assert.Equal("2024.1.2", again.Version);

@@ -338,6 +338,7 @@ namespace AssemblySuite.Elevator.Shell
             // still reaches Environment.Exit with code 6.
             if (success)
             {
+                var processedCount = 0;
                 foreach (var fileToDelete in filesToDelete)
                 {
                     try
@@ -361,10 +362,13 @@ namespace AssemblySuite.Elevator.Shell
                     {
                         success = false;
                         Logger.Log("Could not delete file or directory during uninstallation: " + fileToDelete, ex);
-                        HandleUninstallException("There was an error when removing files");
+                        if (!App.Arguments.IsSilent)
+                        {
+                            HandleUninstallException("There was an error when removing files");
+                        }
                     }
 
-                    installation.ProgressValue = (int)(10 + 80 / (double)filesToDelete.Count);
+                    installation.ProgressValue = (int)(10 + 80 * ++processedCount / (double)filesToDelete.Count);
                 }
             }
 
