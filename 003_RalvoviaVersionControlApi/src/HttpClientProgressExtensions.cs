@@ -9,7 +9,8 @@ namespace Ralvovia.VersionControl.Api
     public static class HttpClientProgressExtensions
     {
         /// <summary>
-        /// Streams the response body into destination. Progress is reported only when a progress
+        /// Streams the response body into destination, and throws for a status that is not a
+        /// success. Progress is reported only when a progress
         /// sink is given and the response has a Content-Length header.
         /// </summary>
         public static async Task DownloadDataAsync(this HttpClient client, string requestUrl, Stream destination,
@@ -22,6 +23,7 @@ namespace Ralvovia.VersionControl.Api
             using (var response = await client.GetAsync(requestUrl, HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken))
             {
+                response.EnsureSuccessStatusCode();
                 var totalBytesToReceive = response.Content.Headers.ContentLength;
 
                 using (var download = await response.Content.ReadAsStreamAsync())

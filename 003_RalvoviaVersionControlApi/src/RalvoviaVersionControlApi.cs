@@ -216,7 +216,9 @@ namespace Ralvovia.VersionControl.Api
                         FileShare.None))
                     {
                         var download = httpClient.DownloadDataAsync(url, fs, progress);
-                        await download;
+                        // Waits without rethrowing, so a failed or cancelled download becomes the
+                        // failed result below.
+                        await download.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
                         if (download.Exception != null)
                         {
@@ -379,7 +381,7 @@ namespace Ralvovia.VersionControl.Api
 
         private async Task<GitOperationResult> RunGitAsync(string arguments)
         {
-            var gitProcess = new Process
+            using var gitProcess = new Process
             {
                 StartInfo =
                 {
@@ -408,8 +410,11 @@ namespace Ralvovia.VersionControl.Api
 
             var output = await gitProcess.StandardOutput.ReadToEndAsync();
 
-            // Waits at most ten minutes for git to exit.
-            gitProcess.WaitForExit((int) TimeSpan.FromMinutes(10).TotalMilliseconds);
+            // Waits at most ten minutes for git to exit, then for the last stderr events.
+            if (gitProcess.WaitForExit((int) TimeSpan.FromMinutes(10).TotalMilliseconds))
+            {
+                gitProcess.WaitForExit();
+            }
             var exitCode = gitProcess.ExitCode;
 
             return new GitOperationResult(arguments, exitCode, output, error);
@@ -417,12 +422,12 @@ namespace Ralvovia.VersionControl.Api
 
         /// <summary>
         /// Replaces each invalid file-name character with "_". Consecutive invalid characters each
-        /// become their own "_".
+        /// become their own "_". A null name gives an empty one.
         /// </summary>
         internal static string ToValidFileName(string fileName)
         {
             // use allowed filename char instead
-            return string.Join("_", fileName.Split(Path.GetInvalidFileNameChars()));
+            return string.Join("_", (fileName ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
         }
     }
 }

@@ -210,12 +210,13 @@ namespace Ralvovia.VersionControl.Api
                     if (installedEventArgs.IsSuccessful)
                     {
                         Exception getVersionException = null;
-                        // The installed version comes from the patched file and replaces
-                        // targetVersion. With no name from DetermineVersionWith or
-                        // RunAppAfterInstallation, versionFileName is null and every read fails.
+                        string installedVersion = null;
+                        // The installed version comes from the patched file. With no name from
+                        // DetermineVersionWith or RunAppAfterInstallation, versionFileName is null
+                        // and every read fails.
                         var versionOfFileInUpdatedVersion = await RalvoviaVersionControlApi.WaitFor(() =>
                             {
-                                return TryGetInstalledVersion(copyOfWorkingDirectory.FullName, versionFileName, out targetVersion, out getVersionException);
+                                return TryGetInstalledVersion(copyOfWorkingDirectory.FullName, versionFileName, out installedVersion, out getVersionException);
                             }, TimeSpan.FromMinutes(1), TimeSpan.FromSeconds(5))
                             .ConfigureAwait(false);
 
@@ -226,7 +227,7 @@ namespace Ralvovia.VersionControl.Api
 
                         // The copy's folder name becomes "release-" plus the read version. For
                         // example, ".../release-2.0_install" becomes ".../release-2.1.0".
-                        newWorkingDirectory = copyOfWorkingDirectory.FullName.Replace(copyOfWorkingDirectory.Name, $"release-{targetVersion}");
+                        newWorkingDirectory = copyOfWorkingDirectory.FullName.Replace(copyOfWorkingDirectory.Name, $"release-{installedVersion}");
                         // Directory.Move fails when the target exists, so an older folder with
                         // that name is removed first.
                         if (Directory.Exists(newWorkingDirectory))
@@ -257,7 +258,7 @@ namespace Ralvovia.VersionControl.Api
                             throw new Exception($"Directory {copyOfWorkingDirectory} could not be renamed to {newWorkingDirectory}", lastDirRenameException);
                         }
 
-                        installedEventArgs.InstalledVersion = targetVersion;
+                        installedEventArgs.InstalledVersion = installedVersion;
                     }
                     else
                     {
@@ -383,7 +384,7 @@ namespace Ralvovia.VersionControl.Api
 
         /// <summary>
         /// Reads ProductVersion from the file's version resource. Any exception, such as a missing
-        /// file, is captured and returns false.
+        /// file, is captured and returns false, as does a file without a product version.
         /// </summary>
         private static bool TryGetInstalledVersion(string directory, string fileName, out string version, out Exception ex)
         {
@@ -393,7 +394,7 @@ namespace Ralvovia.VersionControl.Api
             {
                 var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.Combine(directory, fileName));
                 version = versionInfo.ProductVersion;
-                return true;
+                return version != null;
             }
             catch (Exception e)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Ralvovia.VersionControl.Api;
 using Xunit;
@@ -124,6 +125,17 @@ namespace AssemblySuite.Tests
             Assert.True(applied.IsSuccessfull, applied.Error);
             Assert.Equal("version 2\n", File.ReadAllText(Path.Combine(folder.FullName, "app.txt")));
             Assert.Equal("added\n", File.ReadAllText(Path.Combine(folder.FullName, "new.txt")));
+        }
+
+        [Fact]
+        public async Task APatchTheServerRefusesIsAFailedDownload()
+        {
+            using var api = Api(FolderWithVersion1());
+
+            var obtained = await api.ObtainPatchAsync("release/2024.1.1", "2024.1.9", null);
+
+            Assert.False(obtained.IsSuccessfull);
+            Assert.IsType<HttpRequestException>(obtained.Exception.InnerException);
         }
 
         [Fact]
