@@ -10,8 +10,8 @@ namespace Ralvovia.VersionControl.Api
     {
         /// <summary>
         /// Streams the response body into destination, and throws for a status that is not a
-        /// success. Progress is reported only when a progress
-        /// sink is given and the response has a Content-Length header.
+        /// success. Progress is reported only when a progress sink is given and the response has a
+        /// Content-Length header.
         /// </summary>
         public static async Task DownloadDataAsync(this HttpClient client, string requestUrl, Stream destination,
                                                    IProgress<(long bytesReceived, long totalBytesToReceive,
