@@ -19,62 +19,62 @@ namespace AssemblySuite.Elevator
             {
                 for (int i = 0; i < args.Length; i++)
                 {
-                    string a = args[i];
-                    if (a.Equals(Common.Arguments.InstallArg, StringComparison.InvariantCultureIgnoreCase))
+                    string option = args[i];
+                    if (option.Equals(Common.Arguments.InstallArg, StringComparison.InvariantCultureIgnoreCase))
                     {
                         IsInstallation = true;
                     }
-                    else if (a.Equals(Common.Arguments.RepairArg, StringComparison.InvariantCultureIgnoreCase))
+                    else if (option.Equals(Common.Arguments.RepairArg, StringComparison.InvariantCultureIgnoreCase))
                     {
                         IsRepair = true;
                     }
-                    else if (a.Equals(Common.Arguments.UninstallArg, StringComparison.InvariantCultureIgnoreCase))
+                    else if (option.Equals(Common.Arguments.UninstallArg, StringComparison.InvariantCultureIgnoreCase))
                     {
                         IsUninstall = true;
                     }
-                    else if (a.Equals(Common.Arguments.GlobalArg, StringComparison.InvariantCultureIgnoreCase))
+                    else if (option.Equals(Common.Arguments.GlobalArg, StringComparison.InvariantCultureIgnoreCase))
                     {
                         IsGlobal = true;
                     }
-                    else if (a.Equals(Common.Arguments.SilentArg, StringComparison.InvariantCultureIgnoreCase))
+                    else if (option.Equals(Common.Arguments.SilentArg, StringComparison.InvariantCultureIgnoreCase))
                     {
                         IsSilent = true;
                     }
                     else if (i + 1 < args.Length)
                     {
-                        string b = args[i + 1];
+                        string value = args[i + 1];
 
-                        if (a.Equals("--CallingPid", StringComparison.InvariantCultureIgnoreCase))
+                        if (option.Equals("--CallingPid", StringComparison.InvariantCultureIgnoreCase))
                         {
 
                             // A non-numeric pid is neither stored nor consumed, so the next pass
                             // reads it as an option name.
-                            if (int.TryParse(b, out int result))
+                            if (int.TryParse(value, out int result))
                             {
                                 CallingPid = result;
                                 i++;
                             }
                         }
-                        else if (a.Equals("--CallingProcessPath", StringComparison.InvariantCultureIgnoreCase))
+                        else if (option.Equals("--CallingProcessPath", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            CallingProcessPath = b;
+                            CallingProcessPath = value;
                             i++;
                         }
-                        else if (a.Equals("--SetVersion", StringComparison.InvariantCultureIgnoreCase))
+                        else if (option.Equals("--SetVersion", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            Version = b;
+                            Version = value;
                             i++;
                         }
-                        else if (a.Equals("--CleanUpItems", StringComparison.InvariantCultureIgnoreCase))
+                        else if (option.Equals("--CleanUpItems", StringComparison.InvariantCultureIgnoreCase))
                         {
                             // Only the outer quotes are removed. "a;b" gives ["a", "b"], and an
                             // empty value gives one empty item.
-                            cleanUpItems = b.Trim('"').Split(';');
+                            cleanUpItems = value.Trim('"').Split(';');
                             i++;
                         }
-                        else if (a.Equals("--Proxy", StringComparison.InvariantCultureIgnoreCase))
+                        else if (option.Equals("--Proxy", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            if (ProxySettingsSerialization.Deserialize(b, out ProxySettings proxySettings))
+                            if (ProxySettingsSerialization.Deserialize(value, out ProxySettings proxySettings))
                             {
                                 ChangeProxy(proxySettings);
                             }
@@ -82,24 +82,24 @@ namespace AssemblySuite.Elevator
                             // --CallingPid.
                             i++;
                         }
-                        else if (a.Equals("--ProxyEncrypted", StringComparison.InvariantCultureIgnoreCase))
+                        else if (option.Equals("--ProxyEncrypted", StringComparison.InvariantCultureIgnoreCase))
                         {
                             // --Proxy and --ProxyEncrypted set the same property, so the later one
                             // on the line wins.
-                            if (ProxySettingsSerialization.DeserializeEncrypted(b, out ProxySettings proxySettings))
+                            if (ProxySettingsSerialization.DeserializeEncrypted(value, out ProxySettings proxySettings))
                             {
                                 ChangeProxy(proxySettings);
                             }
                             i++;
                         }
-                        else if (a.Equals("--TargetVersion", StringComparison.InvariantCultureIgnoreCase))
+                        else if (option.Equals("--TargetVersion", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            TargetVersion = b;
+                            TargetVersion = value;
                             i++;
                         }
-                        else if (a.Equals("--OpenFile", StringComparison.OrdinalIgnoreCase))
+                        else if (option.Equals("--OpenFile", StringComparison.OrdinalIgnoreCase))
                         {
-                            OpenFilePath = b;
+                            OpenFilePath = value;
                             i++;
                         }
                     }

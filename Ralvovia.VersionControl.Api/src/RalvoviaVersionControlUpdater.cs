@@ -167,7 +167,7 @@ namespace Ralvovia.VersionControl.Api
                     // Unlike the preparing handler, this one is awaited before the download
                     // begins.
                     if (downloadingTask != null) { await downloadingTask; }
-                    var patchResponse = await api.ObtainPatchAsync(currentVersion, targetVersion, new Progress<(long TotalBytesToDownload, long bytesDownloaded, float percentage)>(progress =>
+                    var patchResponse = await api.ObtainPatchAsync(currentVersion, targetVersion, new Progress<(long bytesDownloaded, long totalBytesToDownload, float percentage)>(progress =>
                     {
                         // The percentage is rounded up, so 42.1 becomes 43. The handler's returned
                         // task is not awaited.

@@ -100,14 +100,14 @@ namespace AssemblySuite.Elevator.Shell
                     // Returns true whenever the installer settings load, even if TargetVersion in
                     // them is empty. In that case the target version is replaced with that empty
                     // value.
-                    if (TryGetTargetVersionFromInstaller(out var customizingTargetVersion))
+                    if (TryGetTargetVersionFromInstaller(out var installerTargetVersion))
                     {
-                        App.Arguments.ChangeTargetVersion(customizingTargetVersion);
+                        App.Arguments.ChangeTargetVersion(installerTargetVersion);
                     }
 
-                    if (TryGetPersistedProxyFromInstaller(out var customizingProxy))
+                    if (TryGetPersistedProxyFromInstaller(out var installerProxy))
                     {
-                        App.Arguments.ChangeProxy(customizingProxy);
+                        App.Arguments.ChangeProxy(installerProxy);
                     }
                 }
 
