@@ -30,8 +30,7 @@ namespace AssemblySuite.Elevator.Common
 
             try
             {
-                var tet = GetElevationType(hToken);
-                return tet == TokenElevationType.Limited;
+                return GetElevationType(hToken) == TokenElevationType.Limited;
             }
             finally
             {

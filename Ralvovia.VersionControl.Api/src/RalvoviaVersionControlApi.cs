@@ -97,7 +97,7 @@ namespace Ralvovia.VersionControl.Api
 
             var timeOutTask = Task.Delay(timeOut);
 
-            return ((await Task.WhenAny(waitForCondition, timeOutTask).ConfigureAwait(false)) == waitForCondition);
+            return await Task.WhenAny(waitForCondition, timeOutTask).ConfigureAwait(false) == waitForCondition;
         }
 
         public async Task<GitOperationResult> ApplyPatchAsync(FileInfo patchFile)
@@ -321,7 +321,7 @@ namespace Ralvovia.VersionControl.Api
                 Directory.CreateDirectory(patchDirectory);
 
                 // --binary includes binary file contents, so git apply can recreate those files.
-                var result = await RunGitAsync($"diff --binary {@from} {to} --output=\"{tempFileName}\"");
+                var result = await RunGitAsync($"diff --binary {from} {to} --output=\"{tempFileName}\"");
 
                 var patchStatus = result.IsSuccessfull ? PatchStatus.CreatedPatch : PatchStatus.PatchCouldNotBeCreated;
 
@@ -331,9 +331,9 @@ namespace Ralvovia.VersionControl.Api
 
                     // Waits up to 5 seconds, checking every 500 ms, for the renamed file to be
                     // visible.
-                    if ((await WaitFor(() => File.Exists(patchFileName), TimeSpan.FromSeconds(5),
+                    if (await WaitFor(() => File.Exists(patchFileName), TimeSpan.FromSeconds(5),
                             TimeSpan.FromMilliseconds(500))
-                        .ConfigureAwait(false)))
+                        .ConfigureAwait(false))
                     {
                         return new PatchRequestResult(patchStatus, patchFileName, getFromVersion.Type,
                             getToVersion.Type);
@@ -411,7 +411,7 @@ namespace Ralvovia.VersionControl.Api
             var output = await gitProcess.StandardOutput.ReadToEndAsync();
 
             // Waits at most ten minutes for git to exit, then for the last stderr events.
-            if (gitProcess.WaitForExit((int) TimeSpan.FromMinutes(10).TotalMilliseconds))
+            if (gitProcess.WaitForExit(TimeSpan.FromMinutes(10)))
             {
                 gitProcess.WaitForExit();
             }

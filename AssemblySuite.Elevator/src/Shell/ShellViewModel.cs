@@ -399,7 +399,7 @@ namespace AssemblySuite.Elevator.Shell
                     {
                         FileName = "powershell",
                         Arguments =
-                            $"-command \"Write-Host 'Waiting for the Uninstallation of Corvana to complete. Please do not close this window !' ;Start-Sleep -Seconds {5}; Remove-Item -Recurse -Force '{escapedInstallationDirectory}'\"",
+                            $"-command \"Write-Host 'Waiting for the Uninstallation of Corvana to complete. Please do not close this window !' ;Start-Sleep -Seconds 5; Remove-Item -Recurse -Force '{escapedInstallationDirectory}'\"",
                         UseShellExecute = false,
                         CreateNoWindow = true
                     });
@@ -663,7 +663,7 @@ namespace AssemblySuite.Elevator.Shell
             // started. If any is found, nothing is deleted and the stored clean-up list is kept
             // unchanged for a later start.
             var hasProcessesNamedLikeCurrentProcess = Process.GetProcessesByName(Common.Constants.AssemblySuiteProcessName)
-                .Concat(Process.GetProcessesByName(currentProcessName)).ToArray()
+                .Concat(Process.GetProcessesByName(currentProcessName))
                 .Where(p => p.Id != currentProcessId && p.Id != startedApplicationProcessId).Any();
             if (!hasProcessesNamedLikeCurrentProcess)
             {
@@ -797,7 +797,7 @@ namespace AssemblySuite.Elevator.Shell
             {
                 Logger.Log("Preparing installation");
                 installation.ProgressText = "Preparing Installation ...";
-                var task = Task.Run(
+                _ = Task.Run(
                     async () =>
                     {
                         while (!preparationTokenSource.Token.IsCancellationRequested &&
@@ -806,7 +806,7 @@ namespace AssemblySuite.Elevator.Shell
                             // Fake preparation progress: one step every 250 ms from 0 up to 10,
                             // about 2.5 seconds. It stops early when OnPrepared cancels the token.
                             installation.ProgressValue = installation.ProgressValue + 1;
-                            await Task.Delay(TimeSpan.FromSeconds(1 / 4.0), preparationTokenSource.Token);
+                            await Task.Delay(TimeSpan.FromMilliseconds(250), preparationTokenSource.Token);
                         }
                     },
                     preparationTokenSource.Token);
@@ -890,7 +890,7 @@ namespace AssemblySuite.Elevator.Shell
                 Logger.Log("Copying files");
                 installation.ProgressText = "Copying Files ...";
 
-                var task = Task.Run(
+                _ = Task.Run(
                     async () =>
                     {
                         while (!installationTokenSource.Token.IsCancellationRequested &&
@@ -899,7 +899,7 @@ namespace AssemblySuite.Elevator.Shell
                             // Fake copy progress: one step every 200 ms from 60 toward 95, about
                             // 35 steps or 7 seconds, until OnInstalled cancels the token.
                             installation.ProgressValue = installation.ProgressValue + 1;
-                            await Task.Delay(TimeSpan.FromSeconds(1 / 5.0), installationTokenSource.Token);
+                            await Task.Delay(TimeSpan.FromMilliseconds(200), installationTokenSource.Token);
                         }
                     },
                     installationTokenSource.Token);
